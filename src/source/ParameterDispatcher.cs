@@ -522,7 +522,7 @@ namespace ParameterDispatcher
                                 if (!(selectionParameter.StartsWith("030V") || selectionParameter.StartsWith("30V")))
                                 {
                                     string activeSGSelectionParameter = null;
-                                    activeSGSelectionParameter = GetSGSelectionAttributeName(nso);
+                                    activeSGSelectionParameter = GetActiveSGSelectionAttributeName(nso);
                                     if (readOnlyDescriptions.Contains(selectionParameter) && !readOnlyDescriptions.Contains(activeSGSelectionParameter))
                                     {
                                         new PCMToolMessage("Updated selected setting group from PST. It is recommended to re-read Active group parameter (" + activeSGSelectionParameter + ") from the IED (" + nso.Caption + ").", Category.Information, "", iedNavigatorStructureObject.Caption);
@@ -999,6 +999,7 @@ namespace ParameterDispatcher
                         }
 
                         MessageBox.Show(strActiveSG, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        EndSession();
                         return;
                     }
 
