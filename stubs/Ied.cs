@@ -24,6 +24,7 @@ namespace DRAVEVIO.PCM.Communication
 
         public Dictionary<string, string> Values { get; private set; }
         public bool PasswordOpen { get; private set; }
+        public bool SessionOpen { get; internal set; }
 
         /// <summary>
         /// Gives null when the IED does not answer: it does not hold the parameter.
@@ -76,10 +77,12 @@ namespace DRAVEVIO.PCM.Communication
         {
             NavigatorStructureObject node = nso as NavigatorStructureObject;
             ied = node == null ? null : node.Device;
+            if (ied != null) ied.SessionOpen = true;
         }
 
         public void EndSession()
         {
+            if (ied != null) ied.SessionOpen = false;
             ied = null;
             job = null;
         }

@@ -23,6 +23,7 @@ namespace ParameterDispatcher.Tests
             Assert.Equal("1", Saved());
             Assert.Equal(1, settingGroupChanged);
             Assert.False(plant.Ied.Device.PasswordOpen);
+            Assert.False(plant.Ied.Device.SessionOpen);
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace ParameterDispatcher.Tests
             Assert.True(plant.Ied.Device.PasswordOpen);
             dispatcher.EndSession();
             Assert.False(plant.Ied.Device.PasswordOpen);
+            Assert.False(plant.Ied.Device.SessionOpen);
         }
 
         [Fact]

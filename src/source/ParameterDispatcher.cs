@@ -188,6 +188,8 @@ namespace ParameterDispatcher
                     }
                 }
                 catch { }
+                communicationWrapper.EndSession();
+                communicationWrapper = null;
             }
             else
             {
