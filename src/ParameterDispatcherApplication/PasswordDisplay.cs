@@ -129,7 +129,7 @@ namespace ParameterDispatcher
             this.OK_Button.Text = resources.GetString("OK_Button.Text");
             this.OK_Button.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("OK_Button.TextAlign")));
             this.OK_Button.Visible = ((bool)(resources.GetObject("OK_Button.Visible")));
-            this.OK_Button.Click += new System.EventHandler(this.button1_Click);
+            this.OK_Button.Click += new System.EventHandler(this.OK_Button_Click);
             //
             // Cancel_Button
             //
@@ -153,7 +153,7 @@ namespace ParameterDispatcher
             this.Cancel_Button.Text = resources.GetString("Cancel_Button.Text");
             this.Cancel_Button.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("Cancel_Button.TextAlign")));
             this.Cancel_Button.Visible = ((bool)(resources.GetObject("Cancel_Button.Visible")));
-            this.Cancel_Button.Click += new System.EventHandler(this.button2_Click);
+            this.Cancel_Button.Click += new System.EventHandler(this.Cancel_Button_Click);
             //
             // PasswordErrorPicture
             //
@@ -237,7 +237,7 @@ namespace ParameterDispatcher
 		private static System.Resources.ResourceManager resourceManager = new System.Resources.ResourceManager("REF541_3_5.Dyn_REF541_3_5", System.Reflection.Assembly.GetExecutingAssembly());
         #endregion
         #region Methods
-        private void button1_Click(object sender, System.EventArgs e)
+        private void OK_Button_Click(object sender, System.EventArgs e)
 		{
 			Form.ActiveForm.DialogResult = System.Windows.Forms.DialogResult.OK;
 
@@ -248,7 +248,7 @@ namespace ParameterDispatcher
             return this.PasswordText.Text;
         }
 
-		private void button2_Click(object sender, System.EventArgs e)
+		private void Cancel_Button_Click(object sender, System.EventArgs e)
 		{
 			Form.ActiveForm.DialogResult = System.Windows.Forms.DialogResult.Cancel;            
 		}         
