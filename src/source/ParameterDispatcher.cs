@@ -833,8 +833,8 @@ namespace ParameterDispatcher
             string sActiveSelectionParameter = null;
             if (!staticMode) sActiveSelectionParameter = GetActiveSGSelectionAttributeName(e.Nso);
             string message = resourceManager.GetString("changeSettingGroup");
-            string strSpaPorts = "";
-            string strActiveSpPorts = "";
+            string strSelectedSgValue = "";
+            string strActiveSgValue = "";
             IEditedParameter selectedSgParameter = null;
             IEditedParameter activeSgParameter = null;
             object valueToWrite = null;
@@ -957,12 +957,12 @@ namespace ParameterDispatcher
                                 #region Ok
                                 if (!staticMode)
                                 {
-                                    strActiveSpPorts = jobDesc[0].Value.ToString().Trim();
-                                    strSpaPorts = jobDesc[1].Value.ToString().Trim();
+                                    strActiveSgValue = jobDesc[0].Value.ToString().Trim();
+                                    strSelectedSgValue = jobDesc[1].Value.ToString().Trim();
                                 }
                                 else
                                 {
-                                    strActiveSpPorts = jobDesc[0].Value.ToString().Trim();
+                                    strActiveSgValue = jobDesc[0].Value.ToString().Trim();
                                 }
                                 break;
 
@@ -979,7 +979,7 @@ namespace ParameterDispatcher
                         string strTo = resourceManager.GetString("timeout");
                         throw new PCMToolException(strTo);
                     }
-                    if (strActiveSpPorts == valueToWrite.ToString())
+                    if (strActiveSgValue == valueToWrite.ToString())
                     {
                         string iedName = GetParentIEDNso(e.Nso).Caption;
                         string strActiveSG = resourceManager.GetString("selectedSGAlreadyInIED") + " [" + iedName + "].";
@@ -988,7 +988,7 @@ namespace ParameterDispatcher
                         activeSgParameter.Save();
                         if (!staticMode)
                         {
-                            selectedSgParameter.SetValue(strSpaPorts);
+                            selectedSgParameter.SetValue(strSelectedSgValue);
                             selectedSgParameter.Save();
                         }
                         OnSettingGroupChanged(EventArgs.Empty);
@@ -1047,8 +1047,7 @@ namespace ParameterDispatcher
                         {
                             case ParameterJobStatus.OK:
                                 string iedName = GetParentIEDNso(e.Nso).Caption;
-                                strActiveSpPorts = resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + iedName + "].";
-                                MessageBox.Show(strActiveSpPorts, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                MessageBox.Show(resourceManager.GetString("settingGroupChanged") + "\n" + resourceManager.GetString("recommendReRead") + " [" + iedName + "].", caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 activeSgParameter.SetValue(valueToWrite.ToString());
                                 activeSgParameter.Save();
 
@@ -1124,8 +1123,8 @@ namespace ParameterDispatcher
 
                                         case ParameterJobStatus.OK:
                                             #region Ok
-                                            strSpaPorts = jobDesc[0].Value.ToString().Trim();
-                                            selectedSgParameter.SetValue(strSpaPorts);
+                                            strSelectedSgValue = jobDesc[0].Value.ToString().Trim();
+                                            selectedSgParameter.SetValue(strSelectedSgValue);
                                             selectedSgParameter.Save();
                                             OnSettingGroupChanged(EventArgs.Empty);
                                             EndSession();
