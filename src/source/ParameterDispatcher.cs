@@ -489,7 +489,7 @@ namespace ParameterDispatcher
             }
         }
 
-        private void ExternalJobReadyEvent(DRAVEVIO.PCM.PCMInterfaces.Communication.ParameterJobStatus status, PCMParameterDescription[] description)
+        private void ExternalJobReadyEvent(ParameterJobStatus status, PCMParameterDescription[] description)
         {
             this.parameterJobReadyEvent(status, description);
             if (status == ParameterJobStatus.SkippedError || status == ParameterJobStatus.OK)
@@ -502,10 +502,9 @@ namespace ParameterDispatcher
                         #region Setting Group Paremeters
                         if (settingGroupHash.Contains(pd.Name))
                         {
-                            bool bChanged = false;
                             IPCMNavigatorStructureObject nso =
                                 iedNavigatorStructureObject.Kernel.Navigator.GetStructure(DataStructureType.Parameter).GetObject((Guid)settingGroupHash[pd.Name]);
-                            bChanged = IsSettingGroupChanged(pd.Name, pd.Value.ToString(), nso);
+                            bool bChanged = IsSettingGroupChanged(pd.Name, pd.Value.ToString(), nso);
 
                             // Read the selected setting group and set the property
                             string PDPropertyTable = "PD_IEDValue";
@@ -523,8 +522,7 @@ namespace ParameterDispatcher
                                 string selectionParameter = GetSGSelectionAttributeName(nso);
                                 if (!(selectionParameter.StartsWith("030V") || selectionParameter.StartsWith("30V")))
                                 {
-                                    string activeSGSelectionParameter = null;
-                                    activeSGSelectionParameter = GetActiveSGSelectionAttributeName(nso);
+                                    string activeSGSelectionParameter = GetActiveSGSelectionAttributeName(nso);
                                     if (readOnlyDescriptions.Contains(selectionParameter) && !readOnlyDescriptions.Contains(activeSGSelectionParameter))
                                     {
                                         new PCMToolMessage("Updated selected setting group from PST. It is recommended to re-read Active group parameter (" + activeSGSelectionParameter + ") from the IED (" + nso.Caption + ").", Category.Information, "", iedNavigatorStructureObject.Caption);
@@ -549,7 +547,7 @@ namespace ParameterDispatcher
             }
         }
 
-        private void ExternalStatusEvent(DRAVEVIO.PCM.PCMInterfaces.Communication.ParameterJobStatus status, PCMParameterDescription[] description, int count, int totalCount)
+        private void ExternalStatusEvent(ParameterJobStatus status, PCMParameterDescription[] description, int count, int totalCount)
         {
             this.parameterStatusEvent(status, description, count, totalCount);
         }
@@ -631,7 +629,6 @@ namespace ParameterDispatcher
 
         public PCMVerbCollection GetVerbs(IPCMNavigatorStructureObject nso)
         {
-            DateTime t = DateTime.Now;
             if (nso == null) throw new PCMToolException(resourceManager.GetString("invalidNso"));
 
             // Check if the IED has active system settings mode or not. Two modes:
@@ -855,9 +852,7 @@ namespace ParameterDispatcher
                 else value = verb.Text;
                 foreach (ListElement elem in activeSgParameter.TypeData.ValueChoice)
                 {
-                    string elemName;
-                    elemName = elem.Name;
-                    if (elemName.Equals(value))
+                    if (elem.Name.Equals(value))
                     {
                         valueToWrite = elem.Value;
                     }
@@ -1503,9 +1498,7 @@ namespace ParameterDispatcher
         // Retrieve Connectivity Package installation Path
         private string GetConPackRootDirectory(IPCMNavigatorStructureObject nso)
         {
-            string installPath = "";
-
-            installPath = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
+            string installPath = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
 
             // If using PCMDEV PluginTester remove "PCMFrame"
             if (string.Compare(Directory.GetParent(installPath).Name, "PCMFrame", true) == 0)
